@@ -279,8 +279,8 @@ namespace UnityExtensions.Save
                 case UIMode.Slots: AddSaveUIItems(_slotSaves, _slotSaves.Length); break;
                 case UIMode.Queue: AddSaveUIItems(_queueSaves, queueCount); break;
                 case UIMode.SlotsAndQueue:
-                    AddSaveUIItems(_queueSaves, queueCount);
                     AddSaveUIItems(_slotSaves, _slotSaves.Length);
+                    AddSaveUIItems(_queueSaves, queueCount);
                     break;
                 case UIMode.AllInOneQueue:
                     AddSaveUIItems(_queueSaves, queueCount);
