@@ -33,7 +33,7 @@ namespace UnityExtensions.Save
                         task.Execute();
                         task.success = true;
                     }
-                    catch (Exception) { }
+                    catch (Exception) { }  // success stays false, and the callback tells the caller.
                     _doneTasks.Add(task);
                 }
             });

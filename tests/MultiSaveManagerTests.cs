@@ -218,7 +218,7 @@ namespace UnityExtensions.Save.Tests
         }
 
         [Fact]
-        public void MenuRefusesASecondMenuAndSavesThatWouldChangeIts()
+        public void MenuRefusesASecondMenuAndSavesThatWouldChangeIt()
         {
             Start();
             Menu(UIMode.AllInOneQueue);
