@@ -107,7 +107,7 @@ namespace UnityExtensions.Save
         /// 
         /// For all-in-one mode: 
         /// Slot info is appended to queue info list.
-        /// And 'SaveInfo[] saves' points to either '_slotSaves' or the 'QueueSaves', 'int index' is the index in the point array,
+        /// And 'SaveInfo[] saves' points to either '_slotSaves' or '_queueSaves', 'int index' is the index in the point array,
         /// and the two parameters form a real pointer to Actual save info.
         /// </summary>
         private List<(SaveInfo[] saves, int index, IUIItem uiItem)> _uiList;
